@@ -1,0 +1,6 @@
+namespace NorveVia.Platform.BL.HttpListen;
+
+public interface IHttpListenerFactory
+{
+    IHttpListener CreateHttpListener();
+}
