@@ -1,0 +1,7 @@
+namespace NorveVia.Platform.BL.Contracts.SingleSignOn;
+
+public interface ISingleSignOnCallback
+{
+    void OnLoginSuccess(string token);
+    void OnLoginError(int resultCode);
+}

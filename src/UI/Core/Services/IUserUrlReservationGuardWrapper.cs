@@ -1,0 +1,5 @@
+namespace NorveVia.UI.Core.Services;
+
+public interface IUserUrlReservationGuardWrapper : IDisposable
+{
+}

@@ -1,0 +1,6 @@
+namespace NorveVia.UI.Core.Services;
+
+public interface IUserUrlReservationManagerWrapper
+{
+    IUserUrlReservationGuardWrapper ReserveUrl(string url);
+}

@@ -1,0 +1,7 @@
+namespace NorveVia.UI.Core.Services.SingleSignOn;
+
+public enum IdentityProviderId
+{
+    Uis,
+    AdfsV3
+}
