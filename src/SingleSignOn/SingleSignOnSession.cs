@@ -94,13 +94,13 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
     public void CancelLogin()
     {
         Tracer.TraceInformation("Cancelling operation");
-        CloseListenerSafe();
         ISingleSignOnCallback callback = null;
         lock (_criticalSection)
         {
             callback = _callback;
             _callback = null;
         }
+        CloseListenerSafe();
         callback?.OnLoginError(_resultCode.Cast(_resultCode.OperationCanceled));
     }
 
@@ -125,8 +125,11 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
                 Tracer.TraceInformation($"Received {context.Request.HttpMethod} request for {request.Url}");
                 if (context.Request.HttpMethod.Equals("POST", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    ParseDataFromRequest(request, out string token);
-                    ResponseWithSuccess(currentResponse, token);
+                    ParseDataFromRequest(request, out string token, out string failureReason);
+                    if (failureReason != null)
+                        ResponseWithFailure(currentResponse, _resultCode.ConvertUisFailureReason(failureReason));
+                    else
+                        ResponseWithSuccess(currentResponse, token);
                 }
                 else
                 {
@@ -143,15 +146,16 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
 
     private string GetFailureReason() => _isOpenIdSingleSignOnEnabled ? "error" : "failureReason";
 
-    private void ParseDataFromRequest(IHttpListenerRequest request, out string token)
+    private void ParseDataFromRequest(IHttpListenerRequest request, out string token, out string failureReason)
     {
+        failureReason = null;
         if (_isOpenIdSingleSignOnEnabled)
-            ParseDataFromOpenIdRequest(request, out token);
+            ParseDataFromOpenIdRequest(request, out token, out failureReason);
         else 
             ParseDataFromLegacyRequest(request, out token);
     }
 
-    private void ParseDataFromOpenIdRequest(IHttpListenerRequest request, out string token)
+    private void ParseDataFromOpenIdRequest(IHttpListenerRequest request, out string token, out string failureReason)
     {
         var parameters = GetRequestBodyAsString(request).Split('&')
             .ToDictionary(c => c.Split('=')[0], c => UnescapeUriString(c.Split('=')[1]));
@@ -160,6 +164,9 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
         {
             throw new Exception("Invalid state: " + responseState);
         }
+        token = null;
+        if (parameters.TryGetValue(GetFailureReason(), out failureReason))
+            return;
         string uisToken = parameters["id_token"];
         if (string.IsNullOrEmpty(uisToken))
         {

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Web;
 using NorveVia.Platform.BL.Contracts.SingleSignOn;
 using NorveVia.Platform.BL.Example;
+using NorveVia.Platform.BL.HttpListen;
 using NorveVia.Platform.BL.SingleSignOn;
 using NorveVia.Platform.BL.SingleSignOn.HtmlStubGeneration;
 using NorveVia.Platform.BL.SingleSignOn.HttpListen;
@@ -71,6 +72,14 @@ public sealed class SingleSignOnSessionTests
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Equal("SsoUnexpected", forged.Next());
         }
+
+        using (var failed = new SignIn(Settings(openId: true)))
+        {
+            var response = await Browser.PostAsync(failed.Session.ListeningAddress, Form(("error", "AuthFailed"), ("state", "state-1")));
+
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Equal("SsoAuthFailed", failed.Next());
+        }
     }
 
     [Theory]
@@ -90,7 +99,7 @@ public sealed class SingleSignOnSessionTests
     [Fact]
     public async Task CancelReportsOnceAndNothingAfterAnAnswer()
     {
-        using (var cancelled = new SignIn(Settings()))
+        using (var cancelled = new SignIn(Settings(), listeners: new CallbackOnCloseListenerFactory()))
         {
             cancelled.Session.CancelLogin();
             cancelled.Session.CancelLogin();
@@ -159,10 +168,10 @@ public sealed class SingleSignOnSessionTests
 
     private sealed class SignIn : IDisposable, ISingleSignOnCallback, IProcessStarter
     {
-        public SignIn(SingleSignOnSettings settings, Reservations reservations = null)
+        public SignIn(SingleSignOnSettings settings, Reservations reservations = null, IHttpListenerFactory listeners = null)
         {
             Session = new SingleSignOnSession<ResultCode>(
-                settings, new ResultCodes(), new SystemHttpListenerFactory(), new HtmlStubGeneratorFactory<ResultCode>(),
+                settings, new ResultCodes(), listeners ?? new SystemHttpListenerFactory(), new HtmlStubGeneratorFactory<ResultCode>(),
                 this, reservations ?? new Reservations(), this);
         }
 
@@ -188,6 +197,28 @@ public sealed class SingleSignOnSessionTests
         }
 
         public void Dispose() => Session.Dispose();
+    }
+
+    // The system listener whose Close returns only once the pending request's callback has run.
+    private sealed class CallbackOnCloseListenerFactory : IHttpListenerFactory
+    {
+        public IHttpListener CreateHttpListener() => new Listener(new SystemHttpListenerFactory().CreateHttpListener());
+
+        private sealed class Listener(IHttpListener listener) : IHttpListener
+        {
+            private readonly ManualResetEventSlim _called = new ManualResetEventSlim();
+
+            public void AddPrefix(string urlPrefix) => listener.AddPrefix(urlPrefix);
+            public void Start() => listener.Start();
+            public IAsyncResult BeginGetContext(AsyncCallback callback) => listener.BeginGetContext(r => { callback(r); _called.Set(); });
+            public IHttpListenerContext EndGetContext(IAsyncResult asyncResult) => listener.EndGetContext(asyncResult);
+
+            public void Close()
+            {
+                listener.Close();
+                _called.Wait(TimeSpan.FromSeconds(5));
+            }
+        }
     }
 
     private sealed class Reservations : IUserUrlReservationManagerWrapper, IUserUrlReservationGuardWrapper
