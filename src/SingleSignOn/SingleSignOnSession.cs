@@ -295,6 +295,7 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
         catch (Exception x)
         {
             Tracer.TraceInformation($"Failed for address {addr}, exception {x}");
+            httpListener.Close();
         }
 
         return false;
@@ -355,6 +356,7 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
 
             if (TryReserveBindListenerOnAddress(uri, urlReservationManager, out httpListener, out urlGuard))
                 return;
+            urlGuard?.Dispose();
         }
 
         throw new GuardException("Failed to create http listener");
