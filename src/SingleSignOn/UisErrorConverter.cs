@@ -1,4 +1,3 @@
-using System.Linq.Expressions;
 using NorveVia.UI.Core.Ucp;
 
 namespace NorveVia.Platform.BL.SingleSignOn;

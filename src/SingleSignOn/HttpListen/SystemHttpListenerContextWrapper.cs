@@ -1,7 +1,5 @@
-using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using NorveVia.Platform.BL.HttpListen;
-using NorveVia.UI.Framework.Guards;
 
 namespace NorveVia.Platform.BL.SingleSignOn.HttpListen;
 

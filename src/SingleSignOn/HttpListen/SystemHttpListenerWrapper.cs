@@ -1,7 +1,5 @@
 using NorveVia.Platform.BL.HttpListen;
-using System.Diagnostics.CodeAnalysis;
 using System.Net;
-using NorveVia.UI.Framework.Guards;
 
 namespace NorveVia.Platform.BL.SingleSignOn.HttpListen;
 
