@@ -32,7 +32,7 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
     private readonly IHttpListenerFactory _httpListenerFactory;
     private readonly IHtmlStubGeneratorFactory<TResultCode> _htmlStubGeneratorFactory;
 
-    private ComponentTracer Tracer { get; } = NorveVia.UI.Framework.Log.ComponentTracer.Get("SingleSignOn");
+    private ComponentTracer Tracer { get; } = ComponentTracer.Get("SingleSignOn");
 
     private readonly bool _isKsde;
     private readonly bool _isReleaseMode;
@@ -160,7 +160,7 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
         var parameters = GetRequestBodyAsString(request).Split('&')
             .ToDictionary(c => c.Split('=')[0], c => UnescapeUriString(c.Split('=')[1]));
         var responseState = parameters["state"];
-        if (responseState != _currentState.ToString())
+        if (responseState != _currentState)
         {
             throw new Exception("Invalid state: " + responseState);
         }
@@ -315,15 +315,14 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
             : settings.State;
         int nonceNumber = RandomNumberGenerator.GetInt32(0, int.MaxValue);
 
-        string requestParameters = $"?client_id={Uri.EscapeDataString(settings.ClientId)}&redirect_uri={Uri.EscapeDataString(redirectUrl)}&scope={"openid+profile+email"}&nonce={nonceNumber}&state={_currentState}&response_type=id_token&response_mode=form_post";
-        return requestParameters;
+        return $"?client_id={Uri.EscapeDataString(settings.ClientId)}&redirect_uri={Uri.EscapeDataString(redirectUrl)}&scope=openid+profile+email&nonce={nonceNumber}&state={_currentState}&response_type=id_token&response_mode=form_post";
     }
 
     private string GetLegacyRequestParameters(SingleSignOnSettings settings, string redirectUrl)
     {
         string requestParameters =
             string.Format("{0}/authenticate?wtrealm={1}&wreply={2}&failureUrl={3}&tokenType=SamlDeflate&scope={4}",
-                _identityProviderId.ToString().ToLowerInvariant() ?? "",
+                _identityProviderId.ToString().ToLowerInvariant(),
                 Uri.EscapeDataString(settings.UisRealm),
                 Uri.EscapeDataString(redirectUrl),
                 Uri.EscapeDataString(redirectUrl),
@@ -341,7 +340,7 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
     }
 
     private void GetListener(
-        System.Collections.Generic.IEnumerable<int> listenerPorts,
+        IEnumerable<int> listenerPorts,
         IUserUrlReservationManagerWrapper urlReservationManager,
         out IUserUrlReservationGuardWrapper urlGuard,
         out IHttpListener httpListener,
