@@ -133,7 +133,7 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
                 }
                 else
                 {
-                    ResponseWithFailure(currentResponse, _resultCode.ConvertUisFailureReason(request.QueryString[GetFailureReason()]));
+                    ResponseWithFailure(currentResponse, _resultCode.ConvertUisFailureReason(request.QueryString[GetFailureReasonParameterName()]));
                 }
             }
             catch (Exception x)
@@ -144,7 +144,7 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
         }
     }
 
-    private string GetFailureReason() => _isOpenIdSingleSignOnEnabled ? "error" : "failureReason";
+    private string GetFailureReasonParameterName() => _isOpenIdSingleSignOnEnabled ? "error" : "failureReason";
 
     private void ParseDataFromRequest(IHttpListenerRequest request, out string token, out string failureReason)
     {
@@ -165,7 +165,7 @@ public sealed class SingleSignOnSession<TResultCode> : ISingleSignOnSession
             throw new Exception("Invalid state: " + responseState);
         }
         token = null;
-        if (parameters.TryGetValue(GetFailureReason(), out failureReason))
+        if (parameters.TryGetValue(GetFailureReasonParameterName(), out failureReason))
             return;
         string uisToken = parameters["id_token"];
         if (string.IsNullOrEmpty(uisToken))
